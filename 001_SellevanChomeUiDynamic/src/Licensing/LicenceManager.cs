@@ -91,6 +91,9 @@ namespace Sellevan.Chome.UiDynamic.Licensing
         {
             _productId = productId;
             _log = log ?? new CrestronConsoleLog();
+
+            // Nothing is known until a key is checked; the enum's default would read as Licensed.
+            State = LicenceState.Unverified;
         }
 
         /// <summary>
