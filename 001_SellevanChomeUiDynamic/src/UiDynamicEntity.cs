@@ -18,6 +18,7 @@ using Sellevan.Logging.Abstractions;
 using Sellevan.UiDynamic.Engine.Activity;
 using Sellevan.UiDynamic.Engine.Http;
 using Sellevan.UiDynamic.Engine.Model;
+using Sellevan.UiDynamic.Engine.Polling;
 using CapabilityRegistrar = Sellevan.Chome.UiDynamic.Dynamic.CapabilityRegistrar;
 using Timing = Sellevan.UiDynamic.Engine.Timing;
 using UiXml = Sellevan.Chome.UiDynamic.Ui.ElementUi;
@@ -47,6 +48,7 @@ namespace Sellevan.Chome.UiDynamic
         private readonly ActivityLog _activity;
         private readonly Timing.RevertScheduler _reverts;
         private readonly Timing.SpinnerTracker _spinner;
+        private readonly Poller _poller;
         private readonly ILog _log;
 
         // CWS hosting - serves the webhook endpoint and the setup web application.
@@ -219,6 +221,13 @@ namespace Sellevan.Chome.UiDynamic
             _reverts.CountdownTick += HandleCountdownTick;
             _reverts.Start();
 
+            // Polls show what a device reports without actuating it, through the same licence
+            // check as the commands.
+            _poller = new Poller(_runner, () => _elements.Elements);
+            _poller.StateObserved += (sender, e) => Safely("apply a polled state",
+                () => WithElement(e.Element.Index, el => Apply(el, ElementController.SetDisplayOnly(el, e.State))));
+            _poller.Start();
+
             // UI.
             _uiFilePath = ResolveUiFilePath(args);
             // _config, _spinner and _uiFilePath must all exist before the first build of the UI
@@ -247,7 +256,7 @@ namespace Sellevan.Chome.UiDynamic
             new WebhookApi(_cws, this, "SELLEVAN.UiDynamic/2/");
             new ConfigApi(_cws, this, "SELLEVAN.UiDynamic/2/");
             _cws.Start();
-            Log("Webhooks at cws/" + InstanceCwsPath + "/hook?token=" + _config.WebhookToken);
+            Log("Webhooks at cws/" + InstanceCwsPath + "/SELLEVAN.UiDynamic/2/hook?token=" + _config.WebhookToken);
 
             // Licensing and the hosted product's navigation. None of it may throw out of
             // the constructor, so each is started in its own task below.
@@ -787,6 +796,7 @@ namespace Sellevan.Chome.UiDynamic
 
         public void RemoveEntityCommand(string id)
         {
+            RemoveCommand(id);
         }
 
         public void RaiseDefinitionChanged()
@@ -1226,6 +1236,12 @@ namespace Sellevan.Chome.UiDynamic
                 catch (Exception ex)
                 {
                     Log("Revert scheduler did not dispose cleanly: " + ex.GetBaseException().Message);
+                }
+
+                try { _poller?.Dispose(); }
+                catch (Exception ex)
+                {
+                    Log("Poller did not dispose cleanly: " + ex.GetBaseException().Message);
                 }
 
                 try { _cws?.Stop(); }

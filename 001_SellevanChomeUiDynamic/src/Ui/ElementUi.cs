@@ -88,8 +88,8 @@ namespace Sellevan.Chome.UiDynamic.Ui
                 icon = "icSpinner";
             }
 
-            // Any behaviour other than Command opens the main page.
-            string press = config.Tile.PressBehaviour == TilePressBehaviour.Command
+            // Command and ForwardToElement send the tile command; OpenPage opens the main page.
+            string press = config.Tile.PressBehaviour != TilePressBehaviour.OpenPage
                 ? "action=\"command:" + TileCommand + "\""
                 : "navigation=\"show:" + MainPageId + "\"";
 
