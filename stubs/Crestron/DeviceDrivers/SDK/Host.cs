@@ -64,6 +64,12 @@ namespace Crestron.DeviceDrivers.SDK
         /// <summary>Every property change and configuration value the driver pushes.</summary>
         public event EventHandler<DriverHostEventArgs> PropertyChanged;
 
+        /// <summary>Raised when the driver's commands or events change.</summary>
+        public event EventHandler DefinitionChanged;
+
+        /// <summary>The ids of every command and event the driver offers now.</summary>
+        public abstract IList<string> Definition { get; }
+
         /// <summary>Runs a command by id with named values; Failure for an unknown command or a throw.</summary>
         public abstract DriverEntityCommandResult RunCommand(string commandId, IDictionary<string, string> values);
 
@@ -72,6 +78,9 @@ namespace Crestron.DeviceDrivers.SDK
 
         /// <summary>Unloads the driver.</summary>
         public abstract void Dispose();
+
+        /// <summary>Raises DefinitionChanged.</summary>
+        protected void OnDefinitionChanged() => DefinitionChanged?.Invoke(this, EventArgs.Empty);
 
         /// <summary>Raises EventRaised.</summary>
         protected void OnEventRaised(string id, object value) => EventRaised?.Invoke(this, new DriverHostEventArgs { Id = id, Value = value });
@@ -98,8 +107,12 @@ namespace Crestron.DeviceDrivers.SDK
             _runtime = runtime;
             _runtime.Entity.EventRaisedToHost += OnEventRaised;
             _runtime.Entity.PropertyChangedToHost += OnPropertyChanged;
+            _runtime.Entity.DefinitionChangedToHost += OnDefinitionChanged;
             _runtime.Configuration.ValuesChangedToHost += OnValuesChanged;
         }
+
+        /// <inheritdoc />
+        public override IList<string> Definition => _runtime.Entity.DefinitionIds();
 
         /// <inheritdoc />
         public override DriverEntityCommandResult RunCommand(string commandId, IDictionary<string, string> values)
@@ -139,6 +152,7 @@ namespace Crestron.DeviceDrivers.SDK
         {
             _runtime.Entity.EventRaisedToHost -= OnEventRaised;
             _runtime.Entity.PropertyChangedToHost -= OnPropertyChanged;
+            _runtime.Entity.DefinitionChangedToHost -= OnDefinitionChanged;
             _runtime.Configuration.ValuesChangedToHost -= OnValuesChanged;
             _runtime.Entity.Dispose();
         }

@@ -17,6 +17,7 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
         private readonly Dictionary<string, CommandInstance> _commands = new Dictionary<string, CommandInstance>();
         private readonly Dictionary<string, Action> _unsubscribes = new Dictionary<string, Action>();
         private readonly Dictionary<string, PropertyInstance> _properties = new Dictionary<string, PropertyInstance>();
+        private readonly List<string> _reflectedEvents = new List<string>();
 
         /// <summary>Reflects over the subclass and hooks its events.</summary>
         protected ReflectedAttributeDriverEntity(string controllerId)
@@ -37,6 +38,7 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
                 var evt = info.GetCustomAttribute<EntityEventAttribute>();
                 if (evt != null)
                 {
+                    _reflectedEvents.Add(evt.Id);
                     info.AddEventHandler(this, info.EventHandlerType == typeof(EventHandler)
                         ? new EventHandler((s, a) => Relay(evt.Id, a))
                         : (Delegate)typeof(ReflectedAttributeDriverEntity).GetMethod(nameof(HandlerFor), BindingFlags.NonPublic | BindingFlags.Instance)
@@ -50,6 +52,18 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
 
         /// <summary>Raised with a property id and its plain value; the host's hook.</summary>
         internal event Action<string, object> PropertyChangedToHost;
+
+        /// <summary>Raised when the entity's commands or events change; the host's hook.</summary>
+        internal event Action DefinitionChangedToHost;
+
+        /// <summary>The ids of every command and event the entity offers now.</summary>
+        internal IList<string> DefinitionIds()
+        {
+            lock (_gate)
+            {
+                return _commands.Keys.Concat(_reflectedEvents).Concat(_unsubscribes.Keys).ToList();
+            }
+        }
 
         /// <summary>The entity's controller id.</summary>
         public string ControllerId { get; }
@@ -120,10 +134,8 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
         /// <summary>Tells the host a property changed.</summary>
         protected void NotifyPropertyChanged(string id, DriverEntityValue value) => PropertyChangedToHost?.Invoke(id, value.Value);
 
-        /// <summary>Tells the host the surface changed; the stand-in host looks commands and events up live, so there is nothing to refresh.</summary>
-        protected void RaiseDefinitionChangedEvent()
-        {
-        }
+        /// <summary>Tells the host the surface changed, so it reads the definition again.</summary>
+        protected void RaiseDefinitionChangedEvent() => DefinitionChangedToHost?.Invoke();
 
         /// <summary>Unsubscribes every added event.</summary>
         public virtual void Dispose()
