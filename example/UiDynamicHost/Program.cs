@@ -27,6 +27,7 @@ namespace UiDynamicHost
             var driver = new UiDynamicEntryPoint().CreateDriverControllerInstance(args);
             driver.EventRaised += (s, e) => Console.WriteLine("event " + e.Id + " " + Shorten(e.Value));
             driver.PropertyChanged += (s, e) => Console.WriteLine("property " + e.Id + " = " + Shorten(e.Value));
+            driver.DefinitionChanged += (s, e) => Console.WriteLine("definition changed");
             Console.WriteLine("Driver loaded. Type '<commandId> [name=value ...]', 'config <stepId> [reverse] [ItemId=value ...]' or 'quit'.");
 
             string line;
