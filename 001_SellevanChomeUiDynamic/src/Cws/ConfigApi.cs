@@ -95,7 +95,7 @@ namespace Sellevan.Chome.UiDynamic.Cws
         /// Any exception from a handler becomes a 500 carrying the innermost exception's message,
         /// so the failure still reaches the client as JSON.
         /// </summary>
-        private static void Guard(IHttpCwsResponse response, Action body)
+        internal static void Guard(IHttpCwsResponse response, Action body)
         {
             try
             {
@@ -118,7 +118,7 @@ namespace Sellevan.Chome.UiDynamic.Cws
             return string.IsNullOrEmpty(contents) ? null : JsonConvert.DeserializeObject<T>(contents);
         }
 
-        private static void Respond(IHttpCwsResponse response, int status, ApiStatus apiStatus, object data)
+        internal static void Respond(IHttpCwsResponse response, int status, ApiStatus apiStatus, object data)
         {
             response.SetStatusCode(status);
             response.SetContentType("application/json");

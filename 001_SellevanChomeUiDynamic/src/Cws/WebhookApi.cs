@@ -1,5 +1,4 @@
 using System;
-using Newtonsoft.Json;
 using Sellevan.Crestron.Cws;
 using Sellevan.Cws;
 using Sellevan.Cws.Interfaces;
@@ -25,7 +24,7 @@ namespace Sellevan.Chome.UiDynamic.Cws
 
         private void HandleHook(IHttpCwsRequest request, IHttpCwsResponse response)
         {
-            try
+            ConfigApi.Guard(response, () =>
             {
                 var query = request.QueryString;
                 var actionText = query["action"];
@@ -36,7 +35,7 @@ namespace Sellevan.Chome.UiDynamic.Cws
 
                 if (!string.Equals(query["token"], _host.WebhookToken, StringComparison.Ordinal))
                 {
-                    Respond(response, 401, ApiStatus.Failed, "The webhook token is wrong.");
+                    ConfigApi.Respond(response, 401, ApiStatus.Failed, "The webhook token is wrong.");
                     return;
                 }
 
@@ -45,7 +44,7 @@ namespace Sellevan.Chome.UiDynamic.Cws
                     n => string.Equals(n, actionText, StringComparison.OrdinalIgnoreCase));
                 if (actionName == null)
                 {
-                    Respond(response, 400, ApiStatus.Failed, "Unknown or missing action.");
+                    ConfigApi.Respond(response, 400, ApiStatus.Failed, "Unknown or missing action.");
                     return;
                 }
 
@@ -58,7 +57,7 @@ namespace Sellevan.Chome.UiDynamic.Cws
                     var name = query["name"];
                     if (string.IsNullOrEmpty(name))
                     {
-                        Respond(response, 400, ApiStatus.Failed, "The name is missing.");
+                        ConfigApi.Respond(response, 400, ApiStatus.Failed, "The name is missing.");
                         return;
                     }
 
@@ -70,14 +69,14 @@ namespace Sellevan.Chome.UiDynamic.Cws
                 {
                     if (!int.TryParse(elementText, out var index))
                     {
-                        Respond(response, 400, ApiStatus.Failed, "The element index is missing.");
+                        ConfigApi.Respond(response, 400, ApiStatus.Failed, "The element index is missing.");
                         return;
                     }
 
                     decoded.Element = _host.Elements.ByIndex(index);
                     if (decoded.Element == null)
                     {
-                        Respond(response, 404, ApiStatus.Failed, "No element " + index + ".");
+                        ConfigApi.Respond(response, 404, ApiStatus.Failed, "No element " + index + ".");
                         return;
                     }
 
@@ -86,7 +85,7 @@ namespace Sellevan.Chome.UiDynamic.Cws
                         var state = FindState(decoded.Element, query["state"]);
                         if (state < 0)
                         {
-                            Respond(response, 400, ApiStatus.Failed, "Unknown or missing state.");
+                            ConfigApi.Respond(response, 400, ApiStatus.Failed, "Unknown or missing state.");
                             return;
                         }
 
@@ -95,12 +94,8 @@ namespace Sellevan.Chome.UiDynamic.Cws
                 }
 
                 _host.ApplyWebhook(decoded);
-                Respond(response, 200, ApiStatus.Success, new { accepted = action.ToString() });
-            }
-            catch (Exception ex)
-            {
-                Respond(response, 500, ApiStatus.InternalServerError, ex.GetBaseException().Message);
-            }
+                ConfigApi.Respond(response, 200, ApiStatus.Success, new { accepted = action.ToString() });
+            });
         }
 
         /// <summary>
@@ -122,13 +117,6 @@ namespace Sellevan.Chome.UiDynamic.Cws
             }
 
             return int.TryParse(wanted, out var index) && index >= 0 && index < element.States.Count ? index : -1;
-        }
-
-        private static void Respond(IHttpCwsResponse response, int status, ApiStatus apiStatus, object data)
-        {
-            response.SetStatusCode(status);
-            response.SetContentType("application/json");
-            response.SetContent(JsonConvert.SerializeObject(new JsendResponse { Status = apiStatus, Data = data }));
         }
     }
 }

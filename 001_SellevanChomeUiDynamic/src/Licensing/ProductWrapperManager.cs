@@ -1,5 +1,4 @@
 using System;
-using Newtonsoft.Json;
 using Sellevan.Chome.UiDynamic.Cws;
 using Sellevan.Crestron.Cws;
 using Sellevan.Cws;
@@ -88,9 +87,7 @@ namespace Sellevan.Chome.UiDynamic.Licensing
                 setupAppUrl = SetupAppUrl,
             };
 
-            response.SetStatusCode(200);
-            response.SetContentType("application/json");
-            response.SetContent(JsonConvert.SerializeObject(new JsendResponse { Status = ApiStatus.Success, Data = data }));
+            ConfigApi.Respond(response, 200, ApiStatus.Success, data);
         }
 
         /// <summary>Drops the held client, so the route reports the driver as unlicensed.</summary>

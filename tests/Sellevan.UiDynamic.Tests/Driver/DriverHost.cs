@@ -2,10 +2,8 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Crestron.DeviceDrivers.SDK;
@@ -20,7 +18,7 @@ namespace Sellevan.UiDynamic.Tests.Driver
     public sealed class DriverHost : IDisposable
     {
         public static readonly string AppRoot = Path.Combine(Path.GetTempPath(), "uidynamic-tests-" + Guid.NewGuid().ToString("N"));
-        public static readonly int Port = FreePort();
+        public static readonly int Port = Engine.Loopback.FreePort();
         private static readonly HttpClient Http = new HttpClient();
 
         static DriverHost()
@@ -87,15 +85,6 @@ namespace Sellevan.UiDynamic.Tests.Driver
         public void Dispose()
         {
             Controller.Dispose();
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
     }
 }
