@@ -28,20 +28,25 @@ namespace Sellevan.UiDynamic.Tests.Driver
             Environment.SetEnvironmentVariable("CWS_PORT", Port.ToString());
         }
 
-        public DriverHost(string driverId)
+        /// <summary>Loads through the entry point, or, for a test that needs the entity itself, builds it directly.</summary>
+        public DriverHost(string driverId, bool entityOnly = false)
         {
             DataDirectory = Path.Combine(AppRoot, "data", driverId);
-            Controller = new UiDynamicEntryPoint().CreateDriverControllerInstance(new DriverControllerCreationArgs
+            var args = new DriverControllerCreationArgs { DriverId = driverId, DriverDataDirectoryPath = DataDirectory };
+            Api = "http://127.0.0.1:" + Port + "/cws/R1_CHUIDYNAMIC_" + driverId + "/SELLEVAN.UiDynamic/2/";
+            if (entityOnly)
             {
-                DriverId = driverId,
-                DriverDataDirectoryPath = DataDirectory,
-            });
+                Entity = new UiDynamicEntity(args, DriverImplementationResources.FromCreationArgs(args, typeof(UiDynamicEntryPoint)));
+                return;
+            }
+
+            Controller = new UiDynamicEntryPoint().CreateDriverControllerInstance(args);
             Controller.EventRaised += (s, e) => Events.Add(e.Id);
             Controller.PropertyChanged += (s, e) => Properties.Enqueue(e.Id + "=" + e.Value);
-            Api = "http://127.0.0.1:" + Port + "/cws/R1_CHUIDYNAMIC_" + driverId + "/SELLEVAN.UiDynamic/2/";
         }
 
         public DriverController Controller { get; }
+        public UiDynamicEntity Entity { get; }
         public string DataDirectory { get; }
         public string Api { get; }
         public ConcurrentBag<string> Events { get; } = new ConcurrentBag<string>();
@@ -84,7 +89,8 @@ namespace Sellevan.UiDynamic.Tests.Driver
 
         public void Dispose()
         {
-            Controller.Dispose();
+            Controller?.Dispose();
+            Entity?.Dispose();
         }
     }
 }

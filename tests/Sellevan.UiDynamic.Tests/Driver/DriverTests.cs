@@ -2,9 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using Crestron.DeviceDrivers.SDK;
 using Newtonsoft.Json.Linq;
-using Sellevan.Chome.UiDynamic;
 using Sellevan.Chome.UiDynamic.Dynamic;
 using Sellevan.Chome.UiDynamic.Settings;
 using Sellevan.Chome.UiDynamic.Ui;
@@ -83,13 +81,14 @@ namespace Sellevan.UiDynamic.Tests.Driver
         [Fact]
         public void TheWebhookChecksItsTokenRecordsTheArrivalAndIgnoresItWhileUnlicensed()
         {
-            using (var host = new DriverHost("hook"))
+            using (var host = new DriverHost("hook", true))
             {
                 var token = (string)JObject.Parse(host.Send("GET", "config").Body)["data"]["WebhookToken"];
                 Assert.Equal(HttpStatusCode.Unauthorized, host.Send("GET", "hook?token=wrong&action=toggle&element=1").Status);
 
                 var good = host.Send("GET", "hook?token=" + token + "&action=setstate&element=1&state=1");
                 Assert.Equal(HttpStatusCode.OK, good.Status);
+                Assert.Contains(host.Entity.Activity.Entries, line => line.Contains("action=setstate element=1"));
                 Assert.Equal(HttpStatusCode.NotFound, host.Send("GET", "hook?token=" + token + "&action=press&element=42").Status);
                 Assert.Equal(HttpStatusCode.BadRequest, host.Send("GET", "hook?token=" + token + "&action=setstate&element=1&state=nope").Status);
                 Assert.Equal(HttpStatusCode.BadRequest, host.Send("GET", "hook?token=" + token + "&action=explode").Status);
@@ -149,22 +148,16 @@ namespace Sellevan.UiDynamic.Tests.Driver
         [Fact]
         public void ARegistrarSyncedWithOneElementFewerRemovesItsCommand()
         {
-            var args = new DriverControllerCreationArgs { DriverId = "registrar", DriverDataDirectoryPath = Path.Combine(DriverHost.AppRoot, "data", "registrar") };
-            var entity = new UiDynamicEntity(args, DriverImplementationResources.FromCreationArgs(args, typeof(UiDynamicEntryPoint)));
-            try
+            using (var host = new DriverHost("registrar", true))
             {
-                var registrar = new CapabilityRegistrar(entity, index => { });
+                var registrar = new CapabilityRegistrar(host.Entity, index => { });
                 var kept = new Element { Index = 501 };
                 registrar.Sync(new[] { kept, new Element { Index = 502 } });
-                Assert.NotNull(entity.GetCommand("press_502"));
+                Assert.NotNull(host.Entity.GetCommand("press_502"));
 
                 registrar.Sync(new[] { kept });
-                Assert.Null(entity.GetCommand("press_502"));
-                Assert.NotNull(entity.GetCommand("press_501"));
-            }
-            finally
-            {
-                entity.Dispose();
+                Assert.Null(host.Entity.GetCommand("press_502"));
+                Assert.NotNull(host.Entity.GetCommand("press_501"));
             }
         }
 
