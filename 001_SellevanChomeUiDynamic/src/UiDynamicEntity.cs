@@ -1114,20 +1114,12 @@ namespace Sellevan.Chome.UiDynamic
             // The input is trimmed for matching, but the log shows it untrimmed.
             var wanted = state.Trim();
 
-            // Labels are checked first, so a state labelled "1" wins over index 1.
-            for (var i = 0; i < element.States.Count; i++)
+            // A label comes first, then an index, which must be in range. For example, with 2
+            // states, "2" falls through to the aliases and then fails.
+            var found = element.FindState(wanted);
+            if (found.HasValue)
             {
-                if (string.Equals(element.States[i].Label, wanted, StringComparison.OrdinalIgnoreCase))
-                {
-                    return i;
-                }
-            }
-
-            // An index must be in range. For example, with 2 states, "2" falls through to the
-            // aliases and then fails.
-            if (int.TryParse(wanted, out var numeric) && numeric >= 0 && numeric < element.States.Count)
-            {
-                return numeric;
+                return found;
             }
 
             switch (wanted.ToLowerInvariant())

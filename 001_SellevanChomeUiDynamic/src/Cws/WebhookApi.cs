@@ -82,41 +82,20 @@ namespace Sellevan.Chome.UiDynamic.Cws
 
                     if (action == WebhookAction.SetState || action == WebhookAction.SetDisplay)
                     {
-                        var state = FindState(decoded.Element, query["state"]);
-                        if (state < 0)
+                        var state = decoded.Element.FindState(query["state"]);
+                        if (state == null)
                         {
                             ConfigApi.Respond(response, 400, ApiStatus.Failed, "Unknown or missing state.");
                             return;
                         }
 
-                        decoded.StateIndex = state;
+                        decoded.StateIndex = state.Value;
                     }
                 }
 
                 _host.ApplyWebhook(decoded);
                 ConfigApi.Respond(response, 200, ApiStatus.Success, new { accepted = action.ToString() });
             });
-        }
-
-        /// <summary>
-        /// A state by label (ignoring case), else by zero-based index; -1 when neither matches.
-        /// </summary>
-        private static int FindState(Element element, string wanted)
-        {
-            if (string.IsNullOrEmpty(wanted) || !element.HasStates)
-            {
-                return -1;
-            }
-
-            for (var i = 0; i < element.States.Count; i++)
-            {
-                if (string.Equals(element.States[i].Label, wanted, StringComparison.OrdinalIgnoreCase))
-                {
-                    return i;
-                }
-            }
-
-            return int.TryParse(wanted, out var index) && index >= 0 && index < element.States.Count ? index : -1;
         }
     }
 }

@@ -76,6 +76,29 @@ namespace Sellevan.UiDynamic.Engine.Model
             return States == null || index < 0 || index >= States.Count ? null : States[index];
         }
 
+        /// <summary>
+        /// The index of the state labelled <paramref name="wanted"/> (ignoring case), else
+        /// <paramref name="wanted"/> read as an index in range; null when neither matches.
+        /// </summary>
+        public int? FindState(string wanted)
+        {
+            if (string.IsNullOrEmpty(wanted) || !HasStates)
+            {
+                return null;
+            }
+
+            // Labels are checked first, so a state labelled "1" wins over index 1.
+            for (var i = 0; i < States.Count; i++)
+            {
+                if (string.Equals(States[i].Label, wanted, StringComparison.OrdinalIgnoreCase))
+                {
+                    return i;
+                }
+            }
+
+            return int.TryParse(wanted, out var index) && State(index) != null ? index : (int?)null;
+        }
+
         /// <summary>The element's current state, or null if <see cref="CurrentState"/> is out of range.</summary>
         public ElementState Current => State(CurrentState);
 
