@@ -255,7 +255,7 @@ namespace Sellevan.Chome.UiDynamic.Dynamic
                 {
                     FriendlyName = "Press " + elementName,
                     Action = () => _press(index),
-                    Programmable = false
+                    Programmable = true
                 };
             }
 

@@ -154,6 +154,8 @@ namespace Sellevan.UiDynamic.Tests.Driver
                 var kept = new Element { Index = 501 };
                 registrar.Sync(new[] { kept, new Element { Index = 502 } });
                 Assert.NotNull(host.Entity.GetCommand("press_502"));
+                // Press commands are built for the programming surface.
+                Assert.True(host.Entity.GetCommand("press_501").Metadata.Programmable);
 
                 registrar.Sync(new[] { kept });
                 Assert.Null(host.Entity.GetCommand("press_502"));
