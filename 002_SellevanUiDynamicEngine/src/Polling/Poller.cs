@@ -37,7 +37,10 @@ namespace Sellevan.UiDynamic.Engine.Polling
             {
                 if (_loop != null) return;
                 _cancellation = new CancellationTokenSource();
-                _loop = Task.Run(() => LoopAsync(_cancellation.Token));
+                // The token is read here, under the lock, so a quick Stop and Start can't hand
+                // the loop another run's token, or none.
+                var token = _cancellation.Token;
+                _loop = Task.Run(() => LoopAsync(token));
             }
         }
 

@@ -134,7 +134,10 @@ namespace Sellevan.UiDynamic.Engine.Timing
             {
                 if (_loop != null) return;
                 _cancellation = new CancellationTokenSource();
-                _loop = Task.Run(() => LoopAsync(_cancellation.Token));
+                // The token is read here, under the lock, so a quick Stop and Start can't hand
+                // the loop another run's token, or none.
+                var token = _cancellation.Token;
+                _loop = Task.Run(() => LoopAsync(token));
             }
         }
 
@@ -167,11 +170,19 @@ namespace Sellevan.UiDynamic.Engine.Timing
                     foreach (var due in TakeDue())
                     {
                         if (cancellation.IsCancellationRequested) break;
-                        RevertDue?.Invoke(this, new RevertDueEventArgs
+                        try
                         {
-                            ElementId = due.ElementId,
-                            ToState = due.ToState
-                        });
+                            RevertDue?.Invoke(this, new RevertDueEventArgs
+                            {
+                                ElementId = due.ElementId,
+                                ToState = due.ToState
+                            });
+                        }
+                        catch (Exception)
+                        {
+                            // TakeDue has already removed the others due this tick, so a failing
+                            // handler must not cost them their revert.
+                        }
                     }
 
                     foreach (var pending in Pending())
