@@ -13,17 +13,15 @@ using Sellevan.Chome.UiDynamic.Cws;
 using Sellevan.Chome.UiDynamic.Dynamic;
 using Sellevan.Chome.UiDynamic.Licensing;
 using Sellevan.Chome.UiDynamic.Settings;
+using Sellevan.Chome.UiDynamic.Startup;
+using Sellevan.Chome.UiDynamic.Ui;
 using Sellevan.Crestron.Cws;
 using Sellevan.Logging.Abstractions;
 using Sellevan.UiDynamic.Engine.Activity;
 using Sellevan.UiDynamic.Engine.Http;
 using Sellevan.UiDynamic.Engine.Model;
 using Sellevan.UiDynamic.Engine.Polling;
-using CapabilityRegistrar = Sellevan.Chome.UiDynamic.Dynamic.CapabilityRegistrar;
-using Timing = Sellevan.UiDynamic.Engine.Timing;
-using UiXml = Sellevan.Chome.UiDynamic.Ui.ElementUi;
-using DriverLog = Sellevan.Chome.UiDynamic.Startup.DriverLog;
-using NetworkReadiness = Sellevan.Chome.UiDynamic.Startup.NetworkReadiness;
+using Sellevan.UiDynamic.Engine.Timing;
 
 namespace Sellevan.Chome.UiDynamic
 {
@@ -46,8 +44,8 @@ namespace Sellevan.Chome.UiDynamic
         private readonly CapabilityRegistrar _registrar;
         private readonly ActionRunner _runner;
         private readonly ActivityLog _activity;
-        private readonly Timing.RevertScheduler _reverts;
-        private readonly Timing.SpinnerTracker _spinner;
+        private readonly RevertScheduler _reverts;
+        private readonly SpinnerTracker _spinner;
         private readonly Poller _poller;
         private readonly ILog _log;
 
@@ -55,7 +53,7 @@ namespace Sellevan.Chome.UiDynamic
         private readonly CwsController _cws;
 
         // The hosted product's licence and navigation.
-        private readonly Sellevan.Chome.UiDynamic.Settings.LicenceStore _licenceStore;
+        private readonly LicenceStore _licenceStore;
         private readonly LicenceManager _licence;
         private readonly ProductWrapperManager _productWrapper;
 
@@ -172,7 +170,7 @@ namespace Sellevan.Chome.UiDynamic
         public UiDynamicEntity(DriverControllerCreationArgs args, DriverImplementationResources resources) : base("$root")
         {
             _activity = new ActivityLog();
-            _spinner = new Timing.SpinnerTracker();
+            _spinner = new SpinnerTracker();
             ConfigurationController = new DelegateDataDrivenConfigurationController(
                 DataDrivenConfigurationControllerArgs.FromResources(args, resources, "$root"),
                 ApplyConfigurationItems,
@@ -214,7 +212,7 @@ namespace Sellevan.Chome.UiDynamic
             _elements = new ElementSet(_config.Elements);
             _runner = new ActionRunner(_activity);
 
-            _reverts = new Timing.RevertScheduler();
+            _reverts = new RevertScheduler();
             // Both handlers are attached before Start, so no due revert or countdown tick is
             // raised with nobody listening.
             _reverts.RevertDue += HandleRevertDue;
@@ -352,7 +350,7 @@ namespace Sellevan.Chome.UiDynamic
             WithElement(index, el => Apply(el, ElementController.Press(el)));
         }
 
-        [EntityCommand(Id = "tilecommand")]
+        [EntityCommand(Id = ElementUi.TileCommand)]
         public void TileCommandPressed()
         {
             if (!IsLicensed)
@@ -457,7 +455,7 @@ namespace Sellevan.Chome.UiDynamic
             });
         }
 
-        private void HandleRevertDue(object sender, Timing.RevertDueEventArgs args)
+        private void HandleRevertDue(object sender, RevertDueEventArgs args)
         {
             // This is raised from the scheduler, so exceptions are caught and logged here rather
             // than reaching it.
@@ -481,7 +479,7 @@ namespace Sellevan.Chome.UiDynamic
             });
         }
 
-        private void HandleCountdownTick(object sender, Timing.CountdownTickEventArgs args)
+        private void HandleCountdownTick(object sender, CountdownTickEventArgs args)
         {
             // Countdown ticks only reach the tile for elements that update it.
             var element = _elements.ById(args.ElementId);
@@ -492,7 +490,7 @@ namespace Sellevan.Chome.UiDynamic
 
             // Only the live property is set. The text is not persisted or written to the tile
             // config.
-            TileStatus = Timing.Countdown.Format(args.Remaining);
+            TileStatus = Countdown.Format(args.Remaining);
         }
 
         private void RunActions(Element element, Transition transition)
@@ -580,7 +578,7 @@ namespace Sellevan.Chome.UiDynamic
                 // A null value becomes empty. A change notification is sent on every set, even
                 // when the value is the same.
                 _tileStatus = value ?? string.Empty;
-                NotifyPropertyChanged("tileStatus", new global::Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue(_tileStatus));
+                NotifyPropertyChanged("tileStatus", new DriverEntityValue(_tileStatus));
             }
         }
 
@@ -861,9 +859,9 @@ namespace Sellevan.Chome.UiDynamic
             {
                 // The file is written and then read back, so the value pushed is what is on disk.
                 // Failures are only logged, so callers, including the constructor, do not throw.
-                File.WriteAllText(_uiFilePath, UiXml.Build(_config, _spinner.Spinning));
+                File.WriteAllText(_uiFilePath, ElementUi.Build(_config, _spinner.Spinning));
                 NotifyPropertyChanged("extension:uiDefinition",
-                    new global::Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue(File.ReadAllText(_uiFilePath)));
+                    new DriverEntityValue(File.ReadAllText(_uiFilePath)));
             }
             catch (Exception ex)
             {
