@@ -80,12 +80,12 @@ namespace Sellevan.Chome.UiDynamic.Ui
         private static void AppendTile(StringBuilder xml, UiDynamicConfig config, ICollection<string> spinning)
         {
             // An empty or missing tile icon falls back to the default keypad icon.
-            string icon = string.IsNullOrEmpty(config.Tile.Icon) ? "icKeypadRegular" : config.Tile.Icon;
+            string icon = string.IsNullOrEmpty(config.Tile.Icon) ? Icons.DefaultTile : config.Tile.Icon;
 
             // A spinner while any element that updates the tile is processing.
             if (spinning != null && spinning.Count > 0 && config.Elements.Any(element => element.UpdatesTile && spinning.Contains(element.Id)))
             {
-                icon = "icSpinner";
+                icon = Icons.Spinner;
             }
 
             // Command and ForwardToElement send the tile command; OpenPage opens the main page.
@@ -111,7 +111,7 @@ namespace Sellevan.Chome.UiDynamic.Ui
             // or a status-and-button.
             if (spinning != null && spinning.Contains(element.Id))
             {
-                icon = "icSpinner";
+                icon = Icons.Spinner;
             }
 
             // For a status-and-button, the element name is the control label, the state label is

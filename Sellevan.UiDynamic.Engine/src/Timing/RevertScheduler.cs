@@ -56,7 +56,7 @@ namespace Sellevan.UiDynamic.Engine.Timing
 
                 // Values under one second are raised to one, so a revert is never due immediately
                 // on arming.
-                var seconds = revert.AfterSeconds < 1 ? 1 : revert.AfterSeconds;
+                var seconds = revert.AfterSeconds < AutoRevert.MinimumSeconds ? AutoRevert.MinimumSeconds : revert.AfterSeconds;
                 _pending[element.Id] = new PendingRevert
                 {
                     ElementId = element.Id,
