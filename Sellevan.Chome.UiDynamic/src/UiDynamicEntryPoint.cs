@@ -52,9 +52,7 @@ namespace Sellevan.Chome.UiDynamic
 
             // The driver framework calls this dispatching controller, and it forwards into the
             // configurable runtime.
-            var deviceController = new DispatchingDeviceController(driverRuntime, args, null);
-
-            return deviceController;
+            return new DispatchingDeviceController(driverRuntime, args, null);
         }
     }
-} // namespace end
+}
