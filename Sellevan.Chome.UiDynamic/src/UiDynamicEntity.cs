@@ -33,7 +33,7 @@ namespace Sellevan.Chome.UiDynamic
         public const string LogPrefix = "[UiDynamic] ";
         public const string ProductId = "CHUIDYNAMIC";
 
-        // ----- Identity ------------------------------------------------------------
+        // ----- Configuration -------------------------------------------------------
 
         private readonly SettingsStore _store;
         private readonly UiDynamicConfig _config;
@@ -277,9 +277,9 @@ namespace Sellevan.Chome.UiDynamic
         /// </summary>
         internal DataDrivenConfigurationController ConfigurationController { get; }
 
-        // ----- The command reference the layers call -------------------------------
+        // ----- Programmable commands -----------------------------------------------
 
-        /// <summary>Drive an element by id + state, from any calling surface interface.</summary>
+        /// <summary>Drive an element by index and state, from any calling surface.</summary>
         [EntityCommand(Id = "SetElementState")]
         [EntityCommandMetadata(Programmable = true)]
         public void SetElementStateCommand([EntityParameter(RangeMinimum = 1, RangeMaximum = 999)] long element, string state)
